@@ -43,6 +43,8 @@ namespace KasetAltyazi {
             var runner = go.AddComponent<Runner>();
             runner.Tracks = tapes;
             runner.Sounds = bySound;
+            runner.Dumping = Config.Bind("Debug", "DumpSounds", false,
+                "Log the name and length of every one-shot sound, subtitled or not.").Value;
 
             if (bySound.Count > 0 || runner.Dumping) {
                 var harmony = new Harmony("soltavio.kasetaltyazi");
@@ -172,6 +174,7 @@ namespace KasetAltyazi {
             Runner runner = instance;
             if (runner == null || clip == null || __instance == null) return;
             Track track = Track.Find(runner.Sounds, clip);
+            if (runner.Dumping) runner.LogPlay("Sound", clip.name, clip.length);
             if (track == null) return;
             float now = Time.realtimeSinceStartup;
             // Both overloads can be hit for one play, so a repeat of the same clip
