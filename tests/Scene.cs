@@ -38,8 +38,9 @@ public abstract class Scene : IDisposable {
         new GameObject("Kaset Altyazi").AddComponent<Plugin>();
     }
 
+    // Frames of 1/32 s, so that the clocks add up exactly.
     protected void Run(float seconds) {
-        for (float end = Time.unscaledTime + seconds; Time.unscaledTime < end;) Engine.Step(0.05f);
+        for (float end = Time.unscaledTime + seconds; Time.unscaledTime < end;) Engine.Step(1f / 32f);
     }
 
     protected string Log { get { return log.ToString(); } }
@@ -50,12 +51,25 @@ public abstract class Scene : IDisposable {
 
     protected string Caption { get { return Label != null ? Label.text : null; } }
 
-    protected VideoPlayer Video(string name, double length, float distance) {
+    // In front of the camera, which stands at the origin.
+    protected static GameObject At(string name, float distance) {
         var go = new GameObject(name);
         go.transform.position = new Vector3(0f, 0f, distance);
-        var vp = go.AddComponent<VideoPlayer>();
+        return go;
+    }
+
+    protected static VideoPlayer Video(string name, double length, float distance) {
+        var vp = At(name, distance).AddComponent<VideoPlayer>();
         vp.clip = new VideoClip { name = name, length = length };
         vp.Play();
         return vp;
+    }
+
+    // A 3D sound, not yet playing.
+    protected static AudioSource Sound(string name, float length, float distance) {
+        var src = At(name, distance).AddComponent<AudioSource>();
+        src.clip = new AudioClip { name = name, length = length };
+        src.spatialBlend = 1f;
+        return src;
     }
 }
