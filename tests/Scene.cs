@@ -58,11 +58,10 @@ public abstract class Scene : IDisposable {
         return go;
     }
 
-    protected static VideoPlayer Video(string name, double length, float distance) {
+    protected static void Video(string name, double length, float distance) {
         var vp = At(name, distance).AddComponent<VideoPlayer>();
         vp.clip = new VideoClip { name = name, length = length };
         vp.Play();
-        return vp;
     }
 
     // A 3D sound, not yet playing.
