@@ -82,7 +82,6 @@ namespace UnityEngine {
         public Component AddComponent(Type type) {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             c.Call("Awake");
             return c;
